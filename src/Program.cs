@@ -32,7 +32,7 @@ namespace SamlAuthWB
         public static InvalidCertAction TrustServerCert = InvalidCertAction.Warn;
         public static bool DeleteCookies = false;
         public static string Receiver = string.Empty;
-        public static string TORNETOR_UID = string.Empty;
+        public static string FCT_UID = string.Empty;
         public const int kFormShownTimeout = 10;
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace SamlAuthWB
                     }
                     else if (value.StartsWith("--saml-auth-uid="))
                     {
-                        TORNETOR_UID = value.Substring("--saml-auth-uid=".Length);
+                        FCT_UID = value.Substring("--saml-auth-uid=".Length);
                     }
                 }
             }
@@ -170,9 +170,9 @@ namespace SamlAuthWB
                 Log.Write("Program.SAML_AUTH_GET_RESPONSE_INVALIDPARAMETER");
                 Environment.Exit(SAML_AUTH_GET_RESPONSE_INVALIDPARAMETER);
             }
-            if (TORNETOR_UID.Length > 0)
+            if (FCT_UID.Length > 0)
             {
-                Log.Write("Program.TORNETOR_UID=" + TORNETOR_UID);
+                Log.Write("Program.FCT_UID=" + FCT_UID);
             }
 
             Application.EnableVisualStyles();

@@ -178,7 +178,12 @@ void *FindFirstUrlCacheEntryW(const WCHAR *pattern, void *buffer, uint32_t *size
 int FindNextUrlCacheEntryW(void *handle, void *buffer, uint32_t *size)
 {
     Enumeration *e = handle;
-    if (!e || e->next >= e->count) return 0;
+    if (!e || e->next >= e->count) {
+        /* No more entries. A size of 0 would make Mono's Marshal.ReAllocHGlobal, which the
+           caller runs next, throw OutOfMemoryException, so the size of an empty entry is given. */
+        if (!buffer) *size = sizeof(INTERNET_CACHE_ENTRY_INFOW);
+        return 0;
+    }
     if (!fill_entry(e->names[e->next], buffer, size)) return 0;
     e->next++;
     return 1;

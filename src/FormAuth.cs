@@ -497,6 +497,12 @@ namespace SamlAuthWB
                     this.SAMLResponse = result;
                     e.Cancel = true;
 
+                    if (this.SslPolicyErrors.Length > 0)
+                    {
+                        // The invalid certificate warning is up: "Continue (unsafe)" finishes with this response.
+                        return;
+                    }
+
                     this.WriteResult(this.SAMLResponse);
 
                     Log.Write("Program.SAML_AUTH_GET_RESPONSE_SUCCEED SAMLResponse Length:{0}", this.SAMLResponse.Length);

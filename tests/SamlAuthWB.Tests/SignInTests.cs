@@ -116,5 +116,41 @@ namespace SamlAuthWB.Tests
             Assert.Equal(4, run.ExitCode);
             Assert.Equal("Please sign in\nUser", run.Result);
         }
+
+        [Fact]
+        public void InvalidCertificateDeniedExits8()
+        {
+            using var server = SslVpnServer(https: true);
+            var run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/start"), "--saml-auth-ignore-certificate=0" });
+            Assert.Equal(8, run.ExitCode);
+            Assert.Contains("Invalid certificate is denied.", run.Log);
+        }
+
+        [Fact]
+        public void InvalidCertificateWarningContinuesUnsafeAndFinishesTheSignIn()
+        {
+            using var server = SslVpnServer(https: true);
+            var run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/start"), "--saml-auth-ignore-certificate=7" },
+                whileRunning: log =>
+                {
+                    Helper.WaitForLog(log, "ShowForm=True", "Ready to show auth window");
+                    Helper.Click(150, 110); // "Continue (unsafe)", the warning page's second button
+                });
+            Assert.Contains("--ignore-certificate value invalid7.", run.Log);
+            Assert.Contains("RemoteCertificateValidation failed", run.Log);
+            Assert.Contains("Finish auth", run.Log);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(SamlResult, run.Result);
+        }
+
+        [Fact]
+        public void InvalidCertificateAllowedSignsInWithoutWarning()
+        {
+            using var server = SslVpnServer(https: true);
+            var run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/start"), "--saml-auth-ignore-certificate=2" });
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(SamlResult, run.Result);
+            Assert.DoesNotContain("Ready to show auth window", run.Log);
+        }
     }
 }

@@ -227,6 +227,11 @@ namespace SamlAuthWB
                 this.WriteResult(this.SAMLResponse.Length > 0 ? "" : this.GetWebBrowserAuthText());
                 Log.Write("Program.SAML_AUTH_GET_RESPONSE_TIMEOUT");
 
+                if (Program.DeleteCookies)
+                {
+                    FormAuth_DeleteCookies();
+                }
+
                 ExitApp(Program.SAML_AUTH_GET_RESPONSE_TIMEOUT);
             }
         }
@@ -246,6 +251,10 @@ namespace SamlAuthWB
 
                     Log.Write("Program.SAML_AUTH_GET_RESPONSE_TIMEOUT");
                     this.WriteResult(this.SAMLResponse.Length > 0 ? "" : this.GetWebBrowserAuthText());
+                    if (Program.DeleteCookies)
+                    {
+                        FormAuth_DeleteCookies();
+                    }
                     ExitApp(Program.SAML_AUTH_GET_RESPONSE_TIMEOUT);
                 }
             }

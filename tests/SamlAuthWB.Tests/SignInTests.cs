@@ -152,5 +152,34 @@ namespace SamlAuthWB.Tests
             Assert.Equal(SamlResult, run.Result);
             Assert.DoesNotContain("Ready to show auth window", run.Log);
         }
+
+        /// <summary>Runs the sign-in with a URL-cache cookie entry for 127.0.0.1 already there, and
+        /// tells whether the entry is left; the server sets a cookie on the page at setCookiePath.</summary>
+        static bool CookieEntryLeft(string start, string setCookiePath, bool deleteCookies, out TestServer server, out string entry)
+        {
+            string cache = Directory.CreateTempSubdirectory("wininet").FullName;
+            entry = Path.Combine(cache, "Cookie:" + Environment.UserName + "@127.0.0.1%2F");
+            File.WriteAllText(entry, "old=1\n");
+            server = SslVpnServer();
+            server.SetCookie[setCookiePath] = "sid=s1; Path=/";
+            var args = new List<string> { "--saml-auth-url=" + server.Url(start), "--saml-auth-timeout=3" };
+            if (deleteCookies)
+                args.Add("--saml-auth-delete-cookies");
+            Helper.Start(args.ToArray(), cache);
+            return File.Exists(entry);
+        }
+
+        [Fact]
+        public void DeleteCookiesRemovesEachVisitedHostsEntry()
+        {
+            Assert.True(CookieEntryLeft("/start", "/idp", false, out var kept, out string entry));
+            Assert.Equal("old=1", kept.Seen("/idp").Single().Cookie);
+            Assert.Equal("old=1\nsid=s1\n", File.ReadAllText(entry));
+
+            Assert.False(CookieEntryLeft("/start", "/idp", true, out var deleted, out _));
+            Assert.Null(deleted.Seen("/idp").Single().Cookie);
+
+            Assert.False(CookieEntryLeft("/towait", "/wait", true, out _, out _));
+        }
     }
 }

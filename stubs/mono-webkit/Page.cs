@@ -205,16 +205,12 @@ namespace Mono.WebKit
             readonly Page page;
             public JsLocation(Page page) { this.page = page; }
             public string href { get => page.Url; set => page.Go(value); }
-            public void assign(string url) => page.Go(url);
-            public void replace(string url) => page.Go(url);
         }
 
         public class JsDocument
         {
             readonly Page page;
             public JsDocument(Page page) { this.page = page; }
-            public string title => page.Title;
-            public JsLocation location => new JsLocation(page);
             public JsElement[] forms => page.dom.Forms.Select(f => new JsElement(page, f)).ToArray();
             public JsElement getElementById(string id)
             {
@@ -228,35 +224,26 @@ namespace Mono.WebKit
             readonly Page page;
             readonly IElement element;
             public JsElement(Page page, IElement element) { this.page = page; this.element = element; }
-            public string id => element.Id;
-            public string name => element.GetAttribute("name");
             public JsStyle style => new JsStyle(this);
-            public string value
-            {
-                get => (element as IHtmlInputElement)?.Value ?? element.GetAttribute("value");
-                set { if (element is IHtmlInputElement input) input.Value = value; else element.SetAttribute("value", value); }
-            }
             public string innerHTML
             {
                 get => element.InnerHtml;
                 set { element.InnerHtml = value; page.Invalidate(); }
             }
-            public string getAttribute(string name) => element.GetAttribute(name);
-            public void setAttribute(string name, string value) { element.SetAttribute(name, value); page.Invalidate(); }
             public void submit() => page.Submit(element, null);
-            public void click() => page.Click(element);
 
             public class JsStyle
             {
                 readonly JsElement owner;
                 public JsStyle(JsElement owner) { this.owner = owner; }
+                string Style => owner.element.GetAttribute("style") ?? "";
                 public string display
                 {
-                    get => System.Text.RegularExpressions.Regex.Match(owner.getAttribute("style") ?? "", @"display\s*:\s*([\w-]+)").Groups[1].Value;
+                    get => System.Text.RegularExpressions.Regex.Match(Style, @"display\s*:\s*([\w-]+)").Groups[1].Value;
                     set
                     {
-                        string rest = System.Text.RegularExpressions.Regex.Replace(owner.getAttribute("style") ?? "", @"display\s*:\s*[\w-]+;?", "");
-                        owner.setAttribute("style", "display:" + value + ";" + rest);
+                        owner.element.SetAttribute("style", "display:" + value + ";" + System.Text.RegularExpressions.Regex.Replace(Style, @"display\s*:\s*[\w-]+;?", ""));
+                        owner.page.Invalidate();
                     }
                 }
             }

@@ -65,6 +65,9 @@ namespace Windows
         [DllImport("wininet.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool FindNextUrlCacheEntryW(IntPtr hEnumHandle, IntPtr lpNextCacheEntryInfo, ref uint lpcbCacheEntryInfo);
 
+        [DllImport("wininet.dll", SetLastError = true)]
+        public static extern bool FindCloseUrlCache(IntPtr hEnumHandle);
+
         [DllImport("wininet.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "DeleteUrlCacheEntryW")]
         public static extern bool DeleteUrlCacheEntry(string lpszUrlName);
 

@@ -33,6 +33,7 @@ namespace SamlAuthWB
         private string Title = string.Empty;
         private string CertificateString = string.Empty;
         private string SslPolicyErrors = string.Empty;
+        private bool InvalidCertAccepted = false;
         private HashSet<string> DeletedCookieNames = new HashSet<string>();
 
         System.Windows.Forms.Timer CountdownTimer;
@@ -203,6 +204,7 @@ namespace SamlAuthWB
                 bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 byteArray = stream.ToArray();
             }
+            bitmap.Dispose();
 
             string base64String = Convert.ToBase64String(byteArray);
 
@@ -211,7 +213,7 @@ namespace SamlAuthWB
             html = html.Replace("{1}", host);
             html = html.Replace("{2}", SamlAuthContinueUrl);
             html = html.Replace("{3}", TextLineBreak2HtmlLineBreak(this.SslPolicyErrors));
-            html = html.Replace("{4}", TextLineBreak2HtmlLineBreak(this.CertificateString));
+            html = html.Replace("{4}", TextLineBreak2HtmlLineBreak(WebUtility.HtmlEncode(this.CertificateString)));
             this.webBrowserInvalidCert.DocumentText = html;
         }
 #endregion
@@ -312,8 +314,10 @@ namespace SamlAuthWB
                 else
                 {
                     this.SslPolicyErrors = this.CertificateString = string.Empty;
+                    this.InvalidCertAccepted = true;
                     Log.Write("Show auth window");
                     this.ShowWebBrowserAuth(true);
+                    this.FormAuth_Load(this, EventArgs.Empty);
                 }
             }
         }
@@ -692,6 +696,11 @@ namespace SamlAuthWB
                 strRelayState = WebUtility.HtmlDecode(strRelayState);
                 strSamlResponse = WebUtility.HtmlDecode(strSamlResponse);
 
+                if (strSamlResponse.Length == 0)
+                {
+                    return strResult;
+                }
+
                 strResult = strResult + "SAMLResponse=" + WebUtility.UrlEncode(strSamlResponse) + "&";
                 strResult = strResult + "RelayState=" + WebUtility.UrlEncode(strRelayState);
 
@@ -743,10 +752,13 @@ namespace SamlAuthWB
             req.Timeout = Program.HttpRequestTimeout * 1000;
             req.CookieContainer = new CookieContainer();
 
-            StreamReader sr = new StreamReader(req.GetResponse().GetResponseStream());
-            string text = sr.ReadToEnd();
+            using (var response = req.GetResponse())
+            using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+            {
+                string text = sr.ReadToEnd();
 
-            this.webBrowserAuth.DocumentText = text;
+                this.webBrowserAuth.DocumentText = text;
+            }
         }
 
         private void FormAuth_Load_IPsec()
@@ -837,8 +849,10 @@ namespace SamlAuthWB
                     }
                     else
                     {
-                        if (Program.TrustServerCert != Program.InvalidCertAction.Allow)
+                        if (Program.TrustServerCert != Program.InvalidCertAction.Allow && !this.InvalidCertAccepted)
                         {
+                            // Nothing is sent before the user continues on the warning page.
+                            result = false;
                             this.SslPolicyErrors = sslPolicyErrors.ToString();
                             this.CertificateString = certificate.ToString();
                             Log.Write("RemoteCertificateValidation failed with error {0}", this.SslPolicyErrors);
@@ -868,6 +882,13 @@ namespace SamlAuthWB
             }
             catch (Exception ex)
             {
+                if (this.SslPolicyErrors.Length > 0)
+                {
+                    this.PrepareWebBrowserInvalidCert(new Uri(Program.Url).Host);
+                    this.InvalidCertTimer.Start();
+                    return;
+                }
+
                 this.WriteResult(ex.Message.ToString());
                 Log.Write("Program.SAML_AUTH_GET_RESPONSE_UNKNOWN->{0}", ex.Message.ToString());
 

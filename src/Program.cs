@@ -172,7 +172,7 @@ namespace SamlAuthWB
             }
             if (FCT_UID.Length > 0)
             {
-                Log.Write("Program.FCT_UID=" + FCT_UID);
+                Log.Write("Program.FCT_UID={0}", FCT_UID);
             }
 
             Application.EnableVisualStyles();

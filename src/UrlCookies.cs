@@ -43,6 +43,7 @@ namespace SamlAuthWB
                     Windows.Api.FindNextUrlCacheEntryW(firstIntPtr, IntPtr.Zero, ref num);
                     lpCacheEntryInfoBuffer = Marshal.ReAllocHGlobal(lpCacheEntryInfoBuffer, (IntPtr)num);
                 } while (Windows.Api.FindNextUrlCacheEntryW(firstIntPtr, lpCacheEntryInfoBuffer, ref num));
+                Windows.Api.FindCloseUrlCache(firstIntPtr);
                 Marshal.FreeHGlobal(lpCacheEntryInfoBuffer);
             }
             return list.ToArray();

@@ -149,6 +149,15 @@ static int fill_entry(const char *name, void *buffer, uint32_t *size)
     return 1;
 }
 
+int FindCloseUrlCache(void *handle)
+{
+    Enumeration *e = handle;
+    for (int i = 0; i < e->count; i++) free(e->names[i]);
+    free(e->names);
+    free(e);
+    return 1;
+}
+
 void *FindFirstUrlCacheEntryW(const WCHAR *pattern, void *buffer, uint32_t *size)
 {
     char *prefix = pattern ? to_utf8(pattern) : strdup("");
@@ -169,9 +178,7 @@ void *FindFirstUrlCacheEntryW(const WCHAR *pattern, void *buffer, uint32_t *size
         e->next = 1;
         return e;
     }
-    for (int i = 0; i < e->count; i++) free(e->names[i]);
-    free(e->names);
-    free(e);
+    FindCloseUrlCache(e);
     return NULL;
 }
 

@@ -28,7 +28,7 @@ namespace SamlAuthWB.Tests
             if (https)
             {
                 using var rsa = RSA.Create(2048);
-                var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var request = new CertificateRequest("CN=127.0.0.1, O=\"R&D <Labs>\"", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
                 certificate = X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
             }
@@ -173,7 +173,7 @@ namespace SamlAuthWB.Tests
             throw new TimeoutException("no '" + text + "' in the trace log");
         }
 
-        static string Xdotool(string args)
+        static string Xdotool(params string[] args)
         {
             var start = new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true };
             start.Environment["DISPLAY"] = Display.Value;
@@ -183,10 +183,17 @@ namespace SamlAuthWB.Tests
             return output.Trim();
         }
 
-        static string Window() => Xdotool("search --name seconds").Split('\n')[0];
+        static string Window(string name = "seconds") => Xdotool("search", "--name", name).Split('\n')[0];
 
-        /// <summary>Clicks at x, y in the window, as a user's mouse would.</summary>
-        public static void Click(int x, int y) => Xdotool("mousemove --window " + Window() + " " + x + " " + y + " click 1");
+        /// <summary>Clicks the control whose text matches name, as a user's mouse would, and lets the page settle.</summary>
+        public static void Click(string name)
+        {
+            Xdotool("mousemove", "--window", Window(name), "5", "5", "click", "1");
+            Thread.Sleep(1000);
+        }
+
+        /// <summary>Tells whether a control's text on the screen matches name.</summary>
+        public static bool Shows(string name) => Window(name) != "";
 
         [StructLayout(LayoutKind.Sequential, Size = 192)]
         struct XClientMessageEvent

@@ -64,6 +64,11 @@ namespace SamlAuthWB.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(SamlResult, run.Result);
             Assert.Equal("SAMLRequest=req", server.Seen("/idp").Single().Body);
+
+            server.Pages["/nosaml"] = r => AutoSubmit(server.Url("/remote/saml/login"), "<input type=\"hidden\" name=\"RelayState\" value=\"r\">\n");
+            run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/nosaml"), "--saml-auth-timeout=3" });
+            Assert.Equal(5, run.ExitCode);
+            Assert.Equal("Signed in", run.Result);
         }
 
         static TestServer IpsecServer(string finishInputs)
@@ -78,8 +83,8 @@ namespace SamlAuthWB.Tests
         public void IpsecSignInPostsTheUidAndWritesTheCredentials()
         {
             using var server = IpsecServer("<input type=\"hidden\" name=\"username\" value=\"alice\">\n<input type=\"hidden\" name=\"tokenid\" value=\"tok-1\">\n");
-            var run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/ipsec"), "--saml-auth-uid=u123" });
-            Assert.Equal("POST UID=u123", server.Seen("/ipsec").Select(r => r.Method + " " + r.Body).Single());
+            var run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/ipsec"), "--saml-auth-uid={6F9619FF-8B86-D011-B42D-00CF4FC964FF}" });
+            Assert.Equal("POST UID={6F9619FF-8B86-D011-B42D-00CF4FC964FF}", server.Seen("/ipsec").Select(r => r.Method + " " + r.Body).Single());
             Assert.Equal(0, run.ExitCode);
             Assert.Equal("{\"username\": \"alice\", \"tokenid\" : \"tok-1\"}", run.Result);
         }
@@ -130,15 +135,22 @@ namespace SamlAuthWB.Tests
         public void InvalidCertificateWarningContinuesUnsafeAndFinishesTheSignIn()
         {
             using var server = SslVpnServer(https: true);
+            int seenBeforeContinue = -1;
+            bool subjectShown = false;
             var run = Helper.Start(new[] { "--saml-auth-url=" + server.Url("/start"), "--saml-auth-ignore-certificate=7" },
                 whileRunning: log =>
                 {
-                    Helper.WaitForLog(log, "ShowForm=True", "Ready to show auth window");
-                    Helper.Click(150, 110); // "Continue (unsafe)", the warning page's second button
+                    Helper.WaitForLog(log, "ShowForm=True");
+                    seenBeforeContinue = server.Requests.Count;
+                    Helper.Click("^Show Details");
+                    subjectShown = Helper.Shows("R&D <Labs>");
+                    Helper.Click("^Continue");
                 });
+            Assert.Equal(0, seenBeforeContinue);
+            Assert.True(subjectShown);
             Assert.Contains("--ignore-certificate value invalid7.", run.Log);
             Assert.Contains("RemoteCertificateValidation failed", run.Log);
-            Assert.Contains("Finish auth", run.Log);
+            Assert.Contains("Show auth window", run.Log);
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(SamlResult, run.Result);
         }

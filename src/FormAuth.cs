@@ -18,7 +18,7 @@ namespace SamlAuthWB
     {
         const string SamlAuthContinueUrl = "www.saml-auth-continue.example/continue";
         const string SamlAuthFinishPage = "/remote/saml/login";
-        const string DialgClassName = "#32770";
+        const string DialogClassName = "#32770";
 
         const uint WH_CBT = 5;
         const uint HCBT_ACTIVATE = 5;
@@ -379,7 +379,7 @@ namespace SamlAuthWB
             {
                 Log.Write("-----IPSEC SAML is Completed -----");
 
-                string result = this.GetIPSecCredentails(webBrowserAuth.DocumentText);
+                string result = this.GetIPSecCredentials(webBrowserAuth.DocumentText);
 
                 if (Program.DeleteCookies)
                 {
@@ -437,9 +437,9 @@ namespace SamlAuthWB
             int curProcessId = Process.GetCurrentProcess().Id;
             while (true)
             {
-                for (IntPtr hWnd = Windows.Api.FindWindowEx(IntPtr.Zero, IntPtr.Zero, DialgClassName, null);
+                for (IntPtr hWnd = Windows.Api.FindWindowEx(IntPtr.Zero, IntPtr.Zero, DialogClassName, null);
                     hWnd != IntPtr.Zero;
-                    hWnd = Windows.Api.FindWindowEx(IntPtr.Zero, hWnd, DialgClassName, null)
+                    hWnd = Windows.Api.FindWindowEx(IntPtr.Zero, hWnd, DialogClassName, null)
                 )
                 {
                     uint processId = 0;
@@ -581,9 +581,9 @@ namespace SamlAuthWB
             return new Tuple<string, string>(name, value);
         }
 
-        private string GetIPSecCredentails(string html)
+        private string GetIPSecCredentials(string html)
         {
-            Log.Write("GetIPSecCredentails");
+            Log.Write("GetIPSecCredentials");
             string result = string.Empty;
 
             try
@@ -597,9 +597,9 @@ namespace SamlAuthWB
                 {
                     if (line.Contains("<input"))
                     {
-                        Tuple<string, string> extratedInfo = ExtractNameAndValueFromInput(line);
-                        string name = extratedInfo.Item1;
-                        string value = extratedInfo.Item2;
+                        Tuple<string, string> extractedInfo = ExtractNameAndValueFromInput(line);
+                        string name = extractedInfo.Item1;
+                        string value = extractedInfo.Item2;
 
                         if (name != null && value != null)
                         {
@@ -798,7 +798,7 @@ namespace SamlAuthWB
                 StringBuilder className = new StringBuilder(256);
                 Windows.Api.GetClassName(hWnd, className, className.Capacity);
 
-                if (className.ToString() == DialgClassName)
+                if (className.ToString() == DialogClassName)
                 {
                     IntPtr buttonHandle = Windows.Api.GetDlgItem(hWnd, 1/*button1*/);
 
@@ -861,7 +861,7 @@ namespace SamlAuthWB
                             {
                                 Log.Write("Invalid certificate is denied.");
 
-                                ExitApp(Program.SAML_AUTH_GET_RESPOSNE_INVALID_CERT_DENIED);
+                                ExitApp(Program.SAML_AUTH_GET_RESPONSE_INVALID_CERT_DENIED);
                             }
                         }
                     }

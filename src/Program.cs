@@ -21,7 +21,7 @@ namespace SamlAuthWB
         public static int SAML_AUTH_GET_RESPONSE_TIMEOUT = SAML_AUTH_GET_RESPONSE_UNKNOWN + 4;
         public static int SAML_AUTH_GET_RESPONSE_REPEATAUTH = SAML_AUTH_GET_RESPONSE_UNKNOWN + 5;
         public static int SAML_AUTH_GET_RESPONSE_PROVIDER_UNAVAILABLE = SAML_AUTH_GET_RESPONSE_UNKNOWN + 6;
-        public static int SAML_AUTH_GET_RESPOSNE_INVALID_CERT_DENIED = SAML_AUTH_GET_RESPONSE_UNKNOWN + 7;
+        public static int SAML_AUTH_GET_RESPONSE_INVALID_CERT_DENIED = SAML_AUTH_GET_RESPONSE_UNKNOWN + 7;
 
         public static string Url = string.Empty;
         public static string Title = string.Empty;

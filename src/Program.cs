@@ -64,14 +64,14 @@ namespace SamlAuthWB
             if (activeWindow != hWnd)
             {
                 // Get thread of window to be brought to top and the active window respectively
-                UInt32 activeThread = 0;
+                UInt32 activeProcessId = 0;
                 // The return value is the foreground window's thread id, which is the id
                 // AttachThreadInput needs.
-                UInt32 wndprocid = Windows.Api.GetWindowThreadProcessId(activeWindow, out activeThread);
+                UInt32 activeThreadId = Windows.Api.GetWindowThreadProcessId(activeWindow, out activeProcessId);
                 UInt32 wndThreadID = Windows.Api.GetCurrentThreadId();
 
                 // Attach the active window thread to our window's thread
-                Windows.Api.AttachThreadInput(wndprocid, wndThreadID, true);
+                Windows.Api.AttachThreadInput(activeThreadId, wndThreadID, true);
 
                 // Bring this window over the active windows of the current windows station
                 Windows.Api.SetForegroundWindow(hWnd);
@@ -84,7 +84,7 @@ namespace SamlAuthWB
                 Windows.Api.SendMessage(hWnd, 7u, new IntPtr(0), new IntPtr(0));
 
                 // Detach threads
-                Windows.Api.AttachThreadInput(wndprocid, wndThreadID, false);
+                Windows.Api.AttachThreadInput(activeThreadId, wndThreadID, false);
             } // End if
         }
         /// <summary>

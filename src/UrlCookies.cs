@@ -14,17 +14,17 @@ namespace SamlAuthWB
         public static string[] GetAll()
         {
             List<string> list = new List<string>();
-            uint num = 0;
+            uint size = 0;
 
-            // This first call passes no buffer, so num receives only the size needed for the first
+            // This first call passes no buffer, so size receives only what is needed for the first
             // entry.
-            Windows.Api.FindFirstUrlCacheEntryW("Cookie:", IntPtr.Zero, ref num);
+            Windows.Api.FindFirstUrlCacheEntryW("Cookie:", IntPtr.Zero, ref size);
 
-            IntPtr lpCacheEntryInfoBuffer = Marshal.AllocHGlobal((int)num);
+            IntPtr lpCacheEntryInfoBuffer = Marshal.AllocHGlobal((int)size);
 
-            IntPtr firstIntPtr = Windows.Api.FindFirstUrlCacheEntryW("Cookie:", lpCacheEntryInfoBuffer, ref num);
+            IntPtr enumHandle = Windows.Api.FindFirstUrlCacheEntryW("Cookie:", lpCacheEntryInfoBuffer, ref size);
             // When there are no cookie entries, an empty array is returned.
-            if (firstIntPtr == IntPtr.Zero)
+            if (enumHandle == IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(lpCacheEntryInfoBuffer);
                 return list.ToArray();
@@ -33,17 +33,17 @@ namespace SamlAuthWB
             {
                 do
                 {
-                    Windows.Api.INTERNET_CACHE_ENTRY_INFOW iNTERNET_CACHE_ENTRY_INFOW = (Windows.Api.INTERNET_CACHE_ENTRY_INFOW)Marshal.PtrToStructure(lpCacheEntryInfoBuffer, typeof(Windows.Api.INTERNET_CACHE_ENTRY_INFOW));
-                    string cookieUrl = Marshal.PtrToStringUni(iNTERNET_CACHE_ENTRY_INFOW.lpszSourceUrlName);
+                    Windows.Api.INTERNET_CACHE_ENTRY_INFOW cacheEntryInfo = (Windows.Api.INTERNET_CACHE_ENTRY_INFOW)Marshal.PtrToStructure(lpCacheEntryInfoBuffer, typeof(Windows.Api.INTERNET_CACHE_ENTRY_INFOW));
+                    string cookieUrl = Marshal.PtrToStringUni(cacheEntryInfo.lpszSourceUrlName);
                     list.Add(cookieUrl);
                     // An entry can be larger than the one before it, so its size is queried and
                     // the buffer resized before it is fetched. The loop ends when
                     // FindNextUrlCacheEntryW returns false.
-                    num = 0;
-                    Windows.Api.FindNextUrlCacheEntryW(firstIntPtr, IntPtr.Zero, ref num);
-                    lpCacheEntryInfoBuffer = Marshal.ReAllocHGlobal(lpCacheEntryInfoBuffer, (IntPtr)num);
-                } while (Windows.Api.FindNextUrlCacheEntryW(firstIntPtr, lpCacheEntryInfoBuffer, ref num));
-                Windows.Api.FindCloseUrlCache(firstIntPtr);
+                    size = 0;
+                    Windows.Api.FindNextUrlCacheEntryW(enumHandle, IntPtr.Zero, ref size);
+                    lpCacheEntryInfoBuffer = Marshal.ReAllocHGlobal(lpCacheEntryInfoBuffer, (IntPtr)size);
+                } while (Windows.Api.FindNextUrlCacheEntryW(enumHandle, lpCacheEntryInfoBuffer, ref size));
+                Windows.Api.FindCloseUrlCache(enumHandle);
                 Marshal.FreeHGlobal(lpCacheEntryInfoBuffer);
             }
             return list.ToArray();

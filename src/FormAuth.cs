@@ -249,7 +249,7 @@ namespace SamlAuthWB
 
                 if (Program.FormShownTimeout == 0)
                 {
-                    Log.Write("{0} seconds elapsed, auth window not visiable.", 10);
+                    Log.Write("{0} seconds elapsed, auth window not visiable.", Program.kFormShownTimeout);
 
                     Log.Write("Program.SAML_AUTH_GET_RESPONSE_TIMEOUT");
                     this.WriteResult(this.SAMLResponse.Length > 0 ? "" : this.GetWebBrowserAuthText());

@@ -28,7 +28,7 @@ namespace SamlAuthWB
         public static string Description = string.Empty;
         public static int Timeout = 60;
         public static int HttpRequestTimeout = 20;
-        public static int FormShownTimeout = 10;
+        public static int FormShownTimeout = kFormShownTimeout;
         public static InvalidCertAction TrustServerCert = InvalidCertAction.Warn;
         public static bool DeleteCookies = false;
         public static string Receiver = string.Empty;

@@ -373,7 +373,7 @@ namespace SamlAuthWB
 
             string url = e.Url.ToString();
             this.webBrowserAuth.Document.ContextMenuShowing += Document_ContextMenuShowing;
-            Log.Write("DocumentCompleted->{0}", e.Url.ToString());
+            Log.Write("DocumentCompleted->{0}", url);
 
             if (url.IndexOf(SamlAuthFinishPage) > 0)
             {
@@ -629,8 +629,6 @@ namespace SamlAuthWB
 
         private string GetMatchedString(string text, string start, string end)
         {
-            string result = string.Empty;
-
             int startIndex = text.IndexOf(start);
             if (startIndex == -1)
             {
@@ -652,8 +650,6 @@ namespace SamlAuthWB
 
         private string GetValueOfName(string html, string name)
         {
-            string result = string.Empty;
-
             int nameIndex = html.IndexOf(name);
             int nextQuoteIndex = -1;
             if (nameIndex == -1)
@@ -889,8 +885,8 @@ namespace SamlAuthWB
                     return;
                 }
 
-                this.WriteResult(ex.Message.ToString());
-                Log.Write("Program.SAML_AUTH_GET_RESPONSE_UNKNOWN->{0}", ex.Message.ToString());
+                this.WriteResult(ex.Message);
+                Log.Write("Program.SAML_AUTH_GET_RESPONSE_UNKNOWN->{0}", ex.Message);
 
                 ExitApp(Program.SAML_AUTH_GET_RESPONSE_UNKNOWN);
             }
@@ -901,7 +897,6 @@ namespace SamlAuthWB
             try
             {
                 byte[] byteResult = Encoding.UTF8.GetBytes(result);
-                int length = byteResult.Length;
 
                 using (var mmf = MemoryMappedFile.OpenExisting(Program.Receiver))
                 using (var accessor = mmf.CreateViewAccessor())
